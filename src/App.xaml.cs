@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.IO;
 using System.Threading;
@@ -51,6 +52,15 @@ namespace JalriZa
     internal sealed record LauncherUpdateProgress(
         string Status,
         double? Percentage = null);
+
+    /// <summary>
+    /// The release info the launcher reads from its download area, e.g.
+    /// {"version": "1.1.0", "downloadUrl": "https://evtalix.de/Uploads/Launcher/…", "sha256": "…"}.
+    /// </summary>
+    internal sealed record LauncherReleaseInfo(
+        string Version,
+        string DownloadUrl,
+        string Sha256);
 
     internal static class LauncherSelfUpdater
     {
@@ -147,6 +157,21 @@ namespace JalriZa
                 TryDeleteFileWithRetries(updaterExecutable, 2, 100);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Returns the release when its version is greater than the running one, otherwise null.
+        /// The download address and hash are checked later by Start.
+        /// </summary>
+        internal static async Task<LauncherReleaseInfo?> CheckForUpdateAsync(
+            Uri releaseInfoUri,
+            Version currentVersion)
+        {
+            var release = await UpdateHttpClient.GetFromJsonAsync<LauncherReleaseInfo>(releaseInfoUri) ??
+                throw new InvalidDataException("Die Update-Information ist leer.");
+            if (!Version.TryParse(release.Version, out var releaseVersion))
+                throw new InvalidDataException("Die Versionsangabe des Updates ist ungültig.");
+            return releaseVersion > currentVersion ? release : null;
         }
 
         internal static bool IsUpdaterMode(string[] arguments)
