@@ -167,7 +167,8 @@ namespace JalriZa
             Uri releaseInfoUri,
             Version currentVersion)
         {
-            var release = await UpdateHttpClient.GetFromJsonAsync<LauncherReleaseInfo>(releaseInfoUri) ??
+            var release = await UpdateHttpClient.GetFromJsonAsync<LauncherReleaseInfo>(
+                    releaseInfoUri) ??
                 throw new InvalidDataException("Die Update-Information ist leer.");
             if (!Version.TryParse(release.Version, out var releaseVersion))
                 throw new InvalidDataException("Die Versionsangabe des Updates ist ungültig.");

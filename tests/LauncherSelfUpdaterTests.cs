@@ -58,7 +58,7 @@ namespace JalriZa.Tests
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
             var releaseVersion = "1.1.0";
-            var server = Task.Run(async () =>
+            _ = Task.Run(async () =>
             {
                 // Ends when the listener is disposed at the end of the test.
                 while (listener.IsListening)
